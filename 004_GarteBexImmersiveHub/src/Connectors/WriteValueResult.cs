@@ -1,0 +1,19 @@
+/*
+ * Result of writing a value. Default returns a new, unsuccessful result on each call, with
+ * ReturnData null.
+ */
+namespace GarteBex.Immersive.Hub.Connectors;
+
+public class WriteValueResult
+{
+    public bool IsSuccessFull { get; set; }
+
+    public WriteValueResultStatus Status { get; set; }
+
+    public string? ExceptionMessage { get; set; }
+
+    public string[] ReturnData { get; set; }
+
+
+    public static WriteValueResult Default => new();
+}

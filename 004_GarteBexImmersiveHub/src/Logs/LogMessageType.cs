@@ -1,0 +1,13 @@
+/*
+ * Severity of a log message, with Unknown as the zero default.
+ */
+namespace GarteBex.Immersive.Hub.Logs;
+
+public enum LogMessageType
+{
+    Unknown,
+    Information,
+    Warning,
+    Error,
+    Critical
+}

@@ -1,0 +1,13 @@
+/*
+ * Adds no members to BehaviorBase; it only registers the Random URL domain.
+ */
+using System;
+using GarteBex.Immersive.Hub.Connectors.Overmind.Components;
+
+namespace GarteBex.Immersive.Hub.Connectors.Overmind.Behaviors
+{
+	[UrlDomainMatch("Random")]
+	public class RandomBehavior : BehaviorBase
+	{
+	}
+}
