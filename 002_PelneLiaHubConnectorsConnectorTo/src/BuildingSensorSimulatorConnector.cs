@@ -106,10 +106,10 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
                 // Waits before refreshing because OnConnect has already done the first collection.
                 await Task.Delay(TimeSpan.FromSeconds(_settings!.PollSeconds), cancellation).ConfigureAwait(false);
                 // Status is touched only while not cancelled, so a stop in progress does not
-                // report OK or KO.
-                try { await RefreshNowAsync(cancellation).ConfigureAwait(false); if (!cancellation.IsCancellationRequested) Status = GarteBex.Immersive.Hub.Connectors.Status.OK; }
+                // report Connected or WorkingError.
+                try { await RefreshNowAsync(cancellation).ConfigureAwait(false); if (!cancellation.IsCancellationRequested) Status = GarteBex.Immersive.Hub.Connectors.Status.Connected; }
                 catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return; }
-                catch (Exception exception) { if (!cancellation.IsCancellationRequested) { Status = GarteBex.Immersive.Hub.Connectors.Status.KO; ReportUnavailable(exception); } }
+                catch (Exception exception) { if (!cancellation.IsCancellationRequested) { Status = GarteBex.Immersive.Hub.Connectors.Status.WorkingError; ReportUnavailable(exception); } }
             }
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
@@ -155,7 +155,7 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
                     AddHandlePathIfNeeded(handle.Path);
                     result.IsRegistrationSucceeded = true;
                     result.HaveBeenAlreadyRegistredBefore = existed;
-                    result.SupportStatus = SupportStatus.SupportedOverriden;
+                    result.SupportStatus = SupportStatus.Known;
                     result.HandleStatus = snapshot.Status;
                     result.InitialValue = snapshot.Value;
                     result.InitialSnapshot = snapshot;
@@ -164,8 +164,8 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
                 }
                 catch (Exception exception) when (exception is FormatException or InvalidOperationException)
                 {
-                    result.SupportStatus = SupportStatus.DriverUnreachable;
-                    result.HandleStatus = HandleStatus.Error;
+                    result.SupportStatus = SupportStatus.Failed;
+                    result.HandleStatus = HandleStatus.SpecificError;
                     result.Message = result.StatusMessage = exception.Message;
                     // Only FormatException and InvalidOperationException become a 400 response;
                     // any other exception escapes the whole batch.
@@ -242,9 +242,9 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
             : value is null || changeDate is null ? "Valeur ou date source absente."
             : Clock.GetUtcNow().UtcDateTime - changeDate.Value > TimeSpan.FromSeconds(_settings!.StaleSeconds) ? "Mesure trop ancienne."
             : null : offlineMessage ?? "Source injoignable ; dernière valeur conservée.";
-        // A null message yields OK; the collection date stays null until the first successful
+        // A null message yields Good; the collection date stays null until the first successful
         // collection.
-        return new(path, value, message is null ? HandleStatus.OK : HandleStatus.Unreachable, changeDate, _collectedAt == default ? null : _collectedAt, message, null);
+        return new(path, value, message is null ? HandleStatus.Good : HandleStatus.Unreachable, changeDate, _collectedAt == default ? null : _collectedAt, message, null);
     }
     private void PublishRegistered(string? offlineMessage = null)
     {
@@ -317,12 +317,12 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
                 if (!_cache.TryGetValue(address, out var current) || current.Value != expected) return Fail("Commande acceptée, mais valeur relue différente de la valeur attendue.");
             }
             AddStateMessage($"Écriture confirmée pour {path} : {normalized}.");
-            return new() { IsSuccessFull = true, Status = WriteValueResultStatus.OK, ReturnData = [path, normalized] };
+            return new() { IsSuccessFull = true, Status = WriteValueResultStatus.Successfull, ReturnData = [path, normalized] };
         }
         catch (Exception exception) { AddErrorStateMessage($"Écriture non confirmée pour {path} : {exception.Message}"); return Fail(exception is OperationCanceledException ? "Écriture annulée ou délai dépassé ; vérifier la valeur source avant de réessayer." : exception.Message); }
         finally { if (entered) _requests.Release(); }
     }
-    internal static WriteValueResult Fail(string text) => new() { IsSuccessFull = false, Status = WriteValueResultStatus.Error, ExceptionMessage = text };
+    internal static WriteValueResult Fail(string text) => new() { IsSuccessFull = false, Status = WriteValueResultStatus.Failed, ExceptionMessage = text };
     /// <summary>
     /// Repeated calls return early; the disconnect blocks the calling thread until shutdown
     /// completes.

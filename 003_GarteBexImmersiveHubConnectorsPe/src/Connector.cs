@@ -5,7 +5,7 @@
  * or upsert the store and keep a per-path snapshot cache. Changed snapshots are pushed to
  * listeners. Connect, write and disconnect are serialized by one semaphore, while every access to
  * the cached state is guarded by a lock. A storage loss or a disconnect marks the cached handles
- * NotConnect.
+ * UnpluggedConnector.
  */
 using System.Text.RegularExpressions;
 using GarteBex.Immersive.Hub.Handles;
@@ -179,7 +179,7 @@ public sealed class Connector : ConnectorBase
         var responses = new List<HandleRegistrationResponse>();
 
         // The whole batch is processed under one lock, and one handle's failure only marks that
-        // handle Invalid without stopping the others.
+        // handle SpecificError without stopping the others.
         lock (_sync)
         {
             foreach (var handle in handles ?? [])
@@ -200,7 +200,7 @@ public sealed class Connector : ConnectorBase
                     AddHandlePathIfNeeded(handle.Path);
 
                     response.IsRegistrationSucceeded = true;
-                    response.SupportStatus = SupportStatus.SupportedPathAndConvert;
+                    response.SupportStatus = SupportStatus.Known;
                     response.HandleStatus = snapshot.Status;
                     response.InitialValue = snapshot.Value;
                     response.InitialSnapshot = snapshot;
@@ -208,8 +208,8 @@ public sealed class Connector : ConnectorBase
                 }
                 catch (Exception ex)
                 {
-                    response.SupportStatus = SupportStatus.NonSupported;
-                    response.HandleStatus = HandleStatus.Invalid;
+                    response.SupportStatus = SupportStatus.Failed;
+                    response.HandleStatus = HandleStatus.SpecificError;
                     response.Message = response.StatusMessage = ex.Message;
                     AddErrorStateMessage("Enregistrement PersistentSettings refusé : " + ex.Message, ex);
                 }
@@ -284,7 +284,7 @@ public sealed class Connector : ConnectorBase
 
             // Logging runs after the save, so a logging failure cannot undo a successful write.
             LogWrite(record);
-            return new WriteValueResult { IsSuccessFull = true, Status = WriteValueResultStatus.UpdatedOnDevice };
+            return new WriteValueResult { IsSuccessFull = true, Status = WriteValueResultStatus.Successfull };
         }
         catch (Exception ex)
         {
@@ -292,7 +292,7 @@ public sealed class Connector : ConnectorBase
             return new WriteValueResult
             {
                 IsSuccessFull = false,
-                Status = WriteValueResultStatus.NoDevice,
+                Status = WriteValueResultStatus.Failed,
                 ExceptionMessage = ex.Message
             };
         }
@@ -352,7 +352,7 @@ public sealed class Connector : ConnectorBase
 
     private HandleSnapshot ReadSnapshot(string requestedPath, string normalized)
     {
-        // Store value first, then the previously cached snapshot, otherwise a NotConnect
+        // Store value first, then the previously cached snapshot, otherwise an UnpluggedConnector
         // placeholder telling the user to write a first value.
         if (_store!.TryGet(normalized, out var record)) return Snapshot(requestedPath, record);
 
@@ -361,7 +361,7 @@ public sealed class Connector : ConnectorBase
         return new HandleSnapshot(
             requestedPath,
             null,
-            HandleStatus.NotConnect,
+            HandleStatus.UnpluggedConnector,
             null,
             DateTime.UtcNow,
             "Aucune valeur enregistrée. Écrire une première valeur pour initialiser ce réglage.",
@@ -369,7 +369,7 @@ public sealed class Connector : ConnectorBase
     }
 
     private static HandleSnapshot Snapshot(string path, PersistentSettingRecord record) =>
-        new(path, record.Value, HandleStatus.Read, record.UpdatedUtc, DateTime.UtcNow, null, null);
+        new(path, record.Value, HandleStatus.Good, record.UpdatedUtc, DateTime.UtcNow, null, null);
 
     private void NotifySafely(HandleSnapshot snapshot)
     {
@@ -391,16 +391,16 @@ public sealed class Connector : ConnectorBase
             // during an orderly close does nothing.
             if (!_ready) return;
             _ready = false;
-            SetStatus(Status.Fail, "Accès exclusif au stockage perdu.", null);
+            SetStatus(Status.Failed, "Accès exclusif au stockage perdu.", null);
 
             // Unlike a disconnect, the registrations and their last values are kept and only
-            // marked NotConnect, so readers still see the last known value.
+            // marked UnpluggedConnector, so readers still see the last known value.
             foreach (var snapshot in _registered.Values.ToArray())
             {
                 var lost = new HandleSnapshot(
                     snapshot.Path,
                     snapshot.Value,
-                    HandleStatus.NotConnect,
+                    HandleStatus.UnpluggedConnector,
                     snapshot.ChangeDate,
                     DateTime.UtcNow,
                     "Accès exclusif au stockage perdu. Reconnecter le connecteur.",
@@ -429,8 +429,8 @@ public sealed class Connector : ConnectorBase
             _options = null;
 
             foreach (var previous in _registered.Values)
-                NotifySafely(new HandleSnapshot(previous.Path, previous.Value, HandleStatus.NotConnect, previous.ChangeDate, DateTime.UtcNow, "Connecteur déconnecté.", previous.Failures));
-            // Listeners have received a NotConnect snapshot for every handle before the registry
+                NotifySafely(new HandleSnapshot(previous.Path, previous.Value, HandleStatus.UnpluggedConnector, previous.ChangeDate, DateTime.UtcNow, "Connecteur déconnecté.", previous.Failures));
+            // Listeners have received an UnpluggedConnector snapshot for every handle before the registry
             // is emptied.
             _registered.Clear();
         }

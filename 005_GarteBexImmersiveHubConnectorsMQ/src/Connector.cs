@@ -95,7 +95,7 @@ public sealed class Connector : ConnectorBase
             // Disposes the partly built client and token source, so the next OnConnect starts from
             // a clean state.
             await StopCoreAsync().ConfigureAwait(false);
-            Status = Status.Error;
+            Status = Status.ConnectError;
             return false;
         }
         finally
@@ -119,7 +119,7 @@ public sealed class Connector : ConnectorBase
             if (_client.IsConnected)
                 await _client.DisconnectAsync(cancellationToken: deadline.Token).ConfigureAwait(false);
             // Raising the generation marks every cached value as belonging to an earlier session,
-            // so Snapshot reports it as awaiting fresh data instead of Healthy.
+            // so Snapshot reports it as awaiting fresh data instead of Good.
             lock (_sync) { _online = false; _generation++; }
             var connect = await _client.ConnectAsync(_settings.BuildOptions(), deadline.Token).ConfigureAwait(false);
             if (connect.ResultCode != MqttClientConnectResultCode.Success) throw new InvalidOperationException($"Connexion refusée : {connect.ResultCode}.");
@@ -201,7 +201,7 @@ public sealed class Connector : ConnectorBase
                 catch (Exception ex)
                 {
                     MarkUnavailable("Broker MQTT indisponible ; reconnexion en cours.");
-                    Status = Status.Degraded;
+                    Status = Status.ReconnectError;
                     var message = ex is OperationCanceledException ? "Délai de connexion ou d’abonnement dépassé." : ex.Message;
                     // The same error on consecutive attempts is logged once, so a long broker
                     // outage does not flood the state messages.
@@ -219,10 +219,10 @@ public sealed class Connector : ConnectorBase
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception ex)
         {
-            // Any other exception ends monitoring for good: the status becomes Terminated and no
+            // Any other exception ends monitoring for good: the status becomes Failed and no
             // further reconnect is tried.
             MarkUnavailable("Arrêt inattendu de la surveillance MQTT.");
-            Status = Status.Terminated;
+            Status = Status.Failed;
             AddErrorStateMessage("Surveillance MQTT arrêtée : " + ex.Message);
         }
     }
@@ -235,7 +235,7 @@ public sealed class Connector : ConnectorBase
         // Clearing _online through MarkUnavailable is what makes RunAsync start its reconnect
         // cycle.
         MarkUnavailable("Connexion MQTT perdue ; en attente de nouvelles données.");
-        Status = _settings?.AutoReconnect == true ? Status.ConnectionLost : Status.Disconnected;
+        Status = _settings?.AutoReconnect == true ? Status.ReconnectingAfterError : Status.Disconnected;
         AddWarningStateMessage($"MQTT déconnecté : {args.Reason}." + (_settings?.AutoReconnect == true ? " La reconnexion est automatique." : " Reconnexion automatique désactivée."));
         return Task.CompletedTask;
     }
@@ -308,10 +308,10 @@ public sealed class Connector : ConnectorBase
         {
             // Staleness uses the source timestamp, or the receive time when there is none; with
             // 300 seconds, a value stamped 10:00:00 becomes Unreachable after 10:05:00.
-            if (state.Error is not null) { status = HandleStatus.Invalid; message = state.Error; }
+            if (state.Error is not null) { status = HandleStatus.SpecificError; message = state.Error; }
             else if (_settings!.StaleSeconds > 0 && DateTime.UtcNow - (state.Timestamp ?? state.Received) > TimeSpan.FromSeconds(_settings.StaleSeconds))
                 message = "La dernière donnée MQTT a dépassé son ancienneté maximale.";
-            else { status = HandleStatus.Healthy; message = "Valeur MQTT reçue."; }
+            else { status = HandleStatus.Good; message = "Valeur MQTT reçue."; }
         }
         else if (state is not null) message = "Reconnecté ; en attente d’une nouvelle donnée MQTT.";
         // The current time in the fifth argument changes on every call, which is why
@@ -397,7 +397,7 @@ public sealed class Connector : ConnectorBase
                     _registered[key] = new Registration(key, address, snapshot);
                     AddHandlePathIfNeeded(key);
                     response.IsRegistrationSucceeded = true; response.HaveBeenAlreadyRegistredBefore = already;
-                    response.SupportStatus = SupportStatus.Supported; response.HandleStatus = snapshot.Status;
+                    response.SupportStatus = SupportStatus.Known; response.HandleStatus = snapshot.Status;
                     response.InitialSnapshot = snapshot; response.InitialValue = snapshot.Value;
                     response.StatusMessage = snapshot.StatusMessage; response.Message = snapshot.StatusMessage;
                     response.TryApplyInitialSnapshot(handle);
@@ -406,7 +406,7 @@ public sealed class Connector : ConnectorBase
                 {
                     // Only these three exception types lead to a refusal; any other exception
                     // leaves the loop and the method.
-                    response.SupportStatus = SupportStatus.Refused; response.Message = ex.Message;
+                    response.SupportStatus = SupportStatus.Failed; response.Message = ex.Message;
                     AddWarningStateMessage("Handle MQTT refusé : " + ex.Message);
                 }
                 responses.Add(response);
@@ -437,19 +437,19 @@ public sealed class Connector : ConnectorBase
             // Checked only after the topic is computed, so both a disabled setting and a Path
             // without a concrete topic give the same failure.
             if (!_settings.WriteEnabled || topic == null) return Failure("L’écriture doit être explicitement autorisée et le Path doit désigner un topic concret.");
-            var payload = MqttPayload.Encode(_settings.WriteFormat, value, DateTime.UtcNow, out _);
+            var payload = MqttPayload.Encode(value, _settings.WriteFormat);
             // Success means only that the broker accepted the publication, not that a device
             // carried out the command.
-            return await PublishAsync(topic, payload, retain: _settings.Retain, cancellationToken: ExecutionContext.CancellationToken).ConfigureAwait(false)
-                ? WriteValueResult.Success(WriteValueResultStatus.WriteCompleted, value)
+            return await PublishAsync(topic, payload, retain: _settings.RetainWrites).ConfigureAwait(false)
+                ? WriteValueResult.Success(WriteValueResultStatus.Successfull, value)
                 : Failure("Le broker MQTT n’a pas confirmé la publication.");
         }
         catch (Exception ex) { return Failure(ex.Message); }
     }
 
     // Every failure, including a connector that is not started, is reported with the
-    // UnsupportedValue status.
-    private static WriteValueResult Failure(string message) => new() { IsSuccessFull = false, Status = WriteValueResultStatus.UnsupportedValue, ExceptionMessage = message };
+    // Failed status.
+    private static WriteValueResult Failure(string message) => new() { IsSuccessFull = false, Status = WriteValueResultStatus.Failed, ExceptionMessage = message };
 
     public async Task<bool> PublishAsync(string topic, string payload, MqttQualityOfServiceLevel qos = MqttQualityOfServiceLevel.AtMostOnce, bool retain = false, CancellationToken cancellationToken = default)
     {
@@ -499,7 +499,7 @@ public sealed class Connector : ConnectorBase
             // topics.
             lock (_sync) { _registered.Clear(); _cache.Clear(); }
             await base.OnDisconnect().ConfigureAwait(false);
-            Status = Status.Stopped;
+            Status = Status.Disconnected;
             AddStateMessage("MQTT arrêté ; aucune reconnexion ni commande en attente.");
             return true;
         }

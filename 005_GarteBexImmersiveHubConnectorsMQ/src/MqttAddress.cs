@@ -9,7 +9,7 @@ using System.Text;
 
 namespace GarteBex.Immersive.Hub.Connectors.MQTT;
 
-internal sealed record MqttAddress(string Topic, string ReadTopic, string WriteTopic)
+internal sealed record MqttAddress(string Topic, string ReadTopic, string WriteTopic, string? ExplicitWriteTopic)
 {
     /// <summary>
     /// Strict UTF-8 without a BOM: invalid bytes throw instead of becoming replacement characters,
@@ -38,6 +38,7 @@ internal sealed record MqttAddress(string Topic, string ReadTopic, string WriteT
         ValidateTopic(topic);
         var readTopic = topic + settings.ReadSuffix;
         var writeTopic = topic + settings.WriteSuffix;
+        string? explicitWriteTopic = null;
         if (q >= 0)
         {
             var query = rest[(q + 1)..];
@@ -46,14 +47,14 @@ internal sealed record MqttAddress(string Topic, string ReadTopic, string WriteT
                 throw new FormatException("Seul le paramètre ?WriteTopic=topic-encodé est accepté.");
             // The explicit write topic replaces the suffixed one and gets no WriteSuffix; an empty
             // value fails ValidateTopic below.
-            writeTopic = Decode(query[(eq + 1)..]);
+            writeTopic = explicitWriteTopic = Decode(query[(eq + 1)..]);
         }
         ValidateTopic(readTopic);
         ValidateTopic(writeTopic);
         // Only the read topic is checked against the filter.
         if (!Matches(readTopic, settings.Filter))
             throw new FormatException($"Le topic '{readTopic}' n’est pas couvert par TopicFilter '{settings.Filter}'.");
-        return new(topic, readTopic, writeTopic);
+        return new(topic, readTopic, writeTopic, explicitWriteTopic);
     }
 
     /// <summary>

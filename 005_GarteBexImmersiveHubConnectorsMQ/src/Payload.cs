@@ -25,7 +25,7 @@ internal static class MqttPayload
         // Text and bare JSON keep the receive time; only the envelope can supply its own
         // timestamp.
         var timestamp = received;
-        if (format == PayloadFormat.SiemensJson)
+        if (format == PayloadFormat.JsonEnvelope)
         {
             if (root.ValueKind != JsonValueKind.Object) throw new FormatException("Le message attend un objet JSON contenant Value.");
             JsonElement? value = null;

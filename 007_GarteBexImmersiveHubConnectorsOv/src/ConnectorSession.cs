@@ -103,13 +103,13 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 					catch (Exception ex)
 					{
 						// A failure repeating the same message on every tick is logged and
-						// published as Invalid once, until a success or a different message resets
+						// published as SpecificError once, until a success or a different message resets
 						// LastError.
 						if (handle.LastError != ex.Message)
 						{
 							handle.LastError = ex.Message;
 							ReportError(handle.Handle.Path, ex);
-							Publish(handle, HandleStatus.Invalid, ex.Message);
+							Publish(handle, HandleStatus.SpecificError, ex.Message);
 						}
 					}
 				}
@@ -396,7 +396,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 						var snapshot = SnapshotFor(current, request.Path);
 						response.IsRegistrationSucceeded = true;
 						response.HaveBeenAlreadyRegistredBefore = previous is not null;
-						response.SupportStatus = SupportStatus.All;
+						response.SupportStatus = SupportStatus.Known;
 						response.HandleStatus = snapshot.Status;
 						response.StatusMessage = snapshot.StatusMessage;
 						response.InitialValue = snapshot.Value;
@@ -406,11 +406,11 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 					}
 					catch (Exception ex)
 					{
-						// Any failure, including a disconnected session, is answered as WrongPath
-						// with status Invalid.
+						// Any failure, including a disconnected session, is answered as Failed
+						// with status SpecificError.
 						response.IsRegistrationSucceeded = false;
-						response.SupportStatus = SupportStatus.WrongPath;
-						response.HandleStatus = HandleStatus.Invalid;
+						response.SupportStatus = SupportStatus.Failed;
+						response.HandleStatus = HandleStatus.SpecificError;
 						response.Message = response.StatusMessage = ex.Message;
 						ReportError(request.Path, ex);
 					}
@@ -453,14 +453,14 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 				try
 				{
 					RequireConnected();
-					// Errors come back as an Invalid snapshot carrying the message instead of an
+					// Errors come back as a SpecificError snapshot carrying the message instead of an
 					// exception.
 					return SnapshotFor(Resolve(OvermindPath.Parse(path)), path);
 				}
 				catch (Exception ex)
 				{
 					ReportError(path, ex);
-					return new HandleSnapshot(path, null, HandleStatus.Invalid, null, DateTime.UtcNow, ex.Message, null);
+					return new HandleSnapshot(path, null, HandleStatus.SpecificError, null, DateTime.UtcNow, ex.Message, null);
 				}
 			}
 		}
@@ -491,7 +491,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 
 		/// <summary>
 		/// Status precedence is the forced status, then the Defined status, then a random pick
-		/// among evolving statuses, then Valid. The change date is LastModification minus
+		/// among evolving statuses, then Good. The change date is LastModification minus
 		/// LastModificationTimeSpan, so 12:00:10 with a 5 s span gives 12:00:05.
 		/// </summary>
 		private void Publish(BehavioredHandle handle, HandleStatus? forcedStatus = null, string message = null, DateTime? handledDate = null)
@@ -499,7 +499,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 			var evolving = handle.Behavior as EvolvingBehavior;
 
 			var status = forcedStatus ?? (handle.Behavior as DefinedBehavior)?.Status ??
-				(evolving?.Statuses.Count > 0 ? evolving.Statuses[Random.Shared.Next(evolving.Statuses.Count)] : HandleStatus.Valid);
+				(evolving?.Statuses.Count > 0 ? evolving.Statuses[Random.Shared.Next(evolving.Statuses.Count)] : HandleStatus.Good);
 			var modificationDate = handle.Behavior.LastModification - (evolving?.LastModificationTimeSpan ?? TimeSpan.Zero);
 
 			handle.LastSnapshot = new(
@@ -669,7 +669,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 		}
 
 		/// <summary>
-		/// After removal, a metronome handle registered under the name is published as Unavailable
+		/// After removal, a metronome handle registered under the name is published as Unreachable
 		/// to its subscribers and then dropped. A result of 0 skips the save.
 		/// </summary>
 		public Task<int> RemoveMetronome(string name) => MutateDefinitions(() =>
@@ -679,7 +679,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind
 			var removed = RemoveMetronomeDefinition(name);
 			if (removed > 0 && _handlesByName.TryGetValue(name, out var orphan) && orphan.Behavior is MetronomeBehavior)
 			{
-				Publish(orphan, HandleStatus.Unavailable, $"Le métronome '{name}' a été supprimé.");
+				Publish(orphan, HandleStatus.Unreachable, $"Le métronome '{name}' a été supprimé.");
 				_handlesByName.Remove(name);
 			}
 			return removed;

@@ -148,7 +148,7 @@ public sealed partial class HandleWriteWindow : Window
         {
             // An exception is reported with the Error status, separately from a refusal the
             // connector returns.
-            ShowFeedback(false, "Écriture impossible", ex.Message, WriteValueResultStatus.Error);
+            ShowFeedback(false, "Écriture impossible", ex.Message, WriteValueResultStatus.InternalError);
             _context.AddStateMessage(LogMessage.Error($"Écriture impossible pour '{_path}' : {ex.Message}", LogOrigin.Hub()));
         }
         finally

@@ -1,6 +1,6 @@
 /*
  * Result of writing a value. Default returns a new, unsuccessful result on each call, with
- * ReturnData null.
+ * ReturnData null; Success returns a successful one with its status and return data.
  */
 namespace GarteBex.Immersive.Hub.Connectors;
 
@@ -16,4 +16,7 @@ public class WriteValueResult
 
 
     public static WriteValueResult Default => new();
+
+    public static WriteValueResult Success(WriteValueResultStatus status, params string[] returnData) =>
+        new() { IsSuccessFull = true, Status = status, ReturnData = returnData };
 }

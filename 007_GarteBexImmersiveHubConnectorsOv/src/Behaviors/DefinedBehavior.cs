@@ -12,7 +12,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind.Behaviors;
 [UrlDomainMatch("Defined")]
 public class DefinedBehavior : BehaviorBase
 {
-    public HandleStatus Status { get; set; } = HandleStatus.Active;
+    public HandleStatus Status { get; set; } = HandleStatus.Good;
 
     public OvermindValueType ValueType { get; set; }
 

@@ -1,5 +1,5 @@
 /*
- * Adds no members to BehaviorBase; it only registers the Random URL domain.
+ * Adds no members to BehaviorBase, so it stays abstract; it only registers the Random URL domain.
  */
 using System;
 using GarteBex.Immersive.Hub.Connectors.Overmind.Components;
@@ -7,7 +7,7 @@ using GarteBex.Immersive.Hub.Connectors.Overmind.Components;
 namespace GarteBex.Immersive.Hub.Connectors.Overmind.Behaviors
 {
 	[UrlDomainMatch("Random")]
-	public class RandomBehavior : BehaviorBase
+	public abstract class RandomBehavior : BehaviorBase
 	{
 	}
 }

@@ -74,4 +74,19 @@ public enum OvermindValueType
     /// Means the value type is a **URL**.
     /// </summary>
     Url,
+
+    /// <summary>
+    /// Means no value type is given.
+    /// </summary>
+    Empty,
+
+    /// <summary>
+    /// Means the value is a **component**.
+    /// </summary>
+    Component,
+
+    /// <summary>
+    /// Means the value has **terminated**.
+    /// </summary>
+    Terminated,
 }

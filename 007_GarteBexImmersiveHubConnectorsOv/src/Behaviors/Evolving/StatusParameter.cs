@@ -1,7 +1,7 @@
 /*
  * Sets the behavior's Status property through reflection, when the behavior has one, from a
  * case-insensitive HandleStatus name; unknown names and numbers outside the enum's defined values
- * fall back to Void.
+ * fall back to Unhandled.
  */
 using System;
 using GarteBex.Immersive.Hub.Connectors.Overmind.Components;
@@ -22,7 +22,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind.Behaviors.Evolving
 			{
 				if (!Enum.TryParse(Value, true, out HandleStatus res) || !Enum.IsDefined(res))
 				{
-					res = HandleStatus.Void;
+					res = HandleStatus.Unhandled;
 				}
 				p.SetValue(behavior, res);
 			}

@@ -1,6 +1,6 @@
 /*
  * Splits the text on hyphens into a HandleStatus list, parsing each name case-insensitively. An
- * unrecognized or undefined entry becomes Void instead of failing, so each hyphen-separated entry
+ * unrecognized or undefined entry becomes Unhandled instead of failing, so each hyphen-separated entry
  * always yields one status, whatever its text.
  */
 using System;
@@ -23,7 +23,7 @@ namespace GarteBex.Immersive.Hub.Connectors.Overmind.Behaviors.Evolving
 			List<HandleStatus> list = new();
 			foreach (String element in Value.Split('-'))
 			{
-				list.Add(Enum.TryParse(element, true, out HandleStatus s) && Enum.IsDefined(s) ? s : HandleStatus.Void);
+				list.Add(Enum.TryParse(element, true, out HandleStatus s) && Enum.IsDefined(s) ? s : HandleStatus.Unhandled);
 			}
 
 			behavior.GetType().GetProperty("Statuses").SetValue(behavior, list);

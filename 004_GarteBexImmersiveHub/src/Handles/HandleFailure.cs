@@ -1,0 +1,8 @@
+/*
+ * One failure recorded on a handle.
+ */
+namespace GarteBex.Immersive.Hub.Handles;
+
+public class HandleFailure
+{
+}

@@ -1,0 +1,34 @@
+using ConnectorTester;
+
+namespace Backend.Tests;
+
+/// <summary>Keeps every value an observable pushes.</summary>
+internal sealed class Recorder<T> : IObserver<T>
+{
+    private readonly List<T> _items = [];
+    public bool Completed { get; private set; }
+    public T[] Items { get { lock (_items) return _items.ToArray(); } }
+    public void OnNext(T value) { lock (_items) _items.Add(value); }
+    public void OnCompleted() => Completed = true;
+    public void OnError(Exception error) { }
+}
+
+internal static class TestSupport
+{
+    /// <summary>A tester hub on an empty folder of its own.</summary>
+    public static LightHubContext NewHub(out string folder)
+    {
+        folder = Directory.CreateTempSubdirectory("backend-tests-").FullName;
+        return new LightHubContext(Path.Combine(folder, "appsettings.json"));
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The awaited condition did not come true.");
+            await Task.Delay(50);
+        }
+    }
+}
