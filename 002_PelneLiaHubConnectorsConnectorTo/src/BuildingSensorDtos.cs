@@ -26,4 +26,4 @@ internal sealed class VariableDto
 /// DateTimeOffset used in the DTOs.
 /// </summary>
 internal sealed record SourceValue(string? Value, DateTime? TimestampUtc, string? Unit, string? DeviceType);
-internal sealed record SceneResult(bool Applied, int DeviceId);
+internal sealed record SceneResult(bool Success, int DeviceId);

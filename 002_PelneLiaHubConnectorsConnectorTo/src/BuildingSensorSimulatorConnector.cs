@@ -305,7 +305,7 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
             response.EnsureSuccessStatusCode();
             var applied = await response.Content.ReadFromJsonAsync<SceneResult>(JsonOptions, cancellation).ConfigureAwait(false);
             // The reply must confirm that the command was applied and name the same device.
-            if (applied?.Applied != true || applied.DeviceId != address.DeviceId) return Fail("L’API n’a pas confirmé l’application de la commande sur cet équipement.");
+            if (applied?.Success != true || applied.DeviceId != address.DeviceId) return Fail("L’API n’a pas confirmé l’application de la commande sur cet équipement.");
             // Calls CollectAsync directly because this method already holds _requests;
             // RefreshNowAsync would wait on it again and block forever.
             await CollectAsync(cancellation).ConfigureAwait(false);

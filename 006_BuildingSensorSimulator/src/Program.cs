@@ -20,5 +20,3 @@ app.MapPost("api/Scene", (SceneRequest command, DeviceStore store) =>
 });
 
 app.Run();
-
-public partial class Program;
