@@ -1,4 +1,6 @@
 using ConnectorTester;
+using GarteBex.Immersive.Hub.Configuration;
+using GarteBex.Immersive.Hub.Connectors;
 
 namespace Backend.Tests;
 
@@ -20,6 +22,25 @@ internal static class TestSupport
     {
         folder = Directory.CreateTempSubdirectory("backend-tests-").FullName;
         return new LightHubContext(Path.Combine(folder, "appsettings.json"));
+    }
+
+    /// <summary>
+    /// Joins a connector as the tester does: its definition saved in the hub settings, Context,
+    /// Fill, AddConnector, Initialize, then Connect, whose result is returned.
+    /// </summary>
+    public static async Task<bool> Start(LightHubContext hub, IConnector connector, string name, string pattern, string connectionString, params (string Key, string Value)[] properties)
+    {
+        var definition = hub.HubSettings.Connectors.FirstOrDefault(d => d.Name == name);
+        if (definition is null)
+        {
+            definition = new ConnectorDefinition { Name = name, Pattern = pattern, ConnectionString = connectionString, Properties = properties.Select(p => new Property { Key = p.Key, Value = p.Value }).ToList() };
+            hub.HubSettings.Connectors.Add(definition);
+        }
+        connector.Context = hub;
+        definition.Fill(connector);
+        hub.AddConnector(connector);
+        await connector.Initialize();
+        return await connector.Connect();
     }
 
     public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
