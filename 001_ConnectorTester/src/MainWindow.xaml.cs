@@ -1,10 +1,11 @@
 /*
  * Hosts the hub context and ties the window's lifetime to it. The context is created before
  * InitializeComponent, so XAML bindings through HubContextInstance find it; the window is its own
- * DataContext. Loaded subscribes to connector add and remove events and logs a startup message
- * with the number of hub properties. Closing saves the hub and logs a failure without cancelling
- * the close. The PropertiesVisible dependency property, bound two-way to the status bar checkbox,
- * collapses or restores the properties column and remembers its width.
+ * DataContext. Loaded subscribes to connector add and remove events and to the hub's logs, which
+ * fill the Activity log tab, and logs a startup message with the number of hub properties.
+ * Closing saves the hub and logs a failure without cancelling the close. The PropertiesVisible
+ * dependency property, bound two-way to the status bar checkbox, collapses or restores the
+ * properties column and remembers its width.
  */
 using System;
 using System.Collections.Generic;
@@ -50,6 +51,8 @@ public partial class MainWindow : Window
         {
             HubContextInstance.ConnectorAdded += OnConnectorAdded;
             HubContextInstance.ConnectorRemoved += OnConnectorRemoved;
+            // Every hub message is appended to the Activity log tab.
+            HubContextInstance.Logs.SubscribeOnUI(m => Log($"[{m.Severity}] {m.Origin.Name} : {m.Text}"));
         }
 
         this.HubContextInstance?.AddStateMessage(LogMessage.Info($"Hub de test chargé, Propriétés définies trouvées : {this.HubContextInstance.HubSettings.Properties.Count}", LogOrigin.Hub("Hub", null)), null);
@@ -144,7 +147,7 @@ public partial class MainWindow : Window
         // Marshaling vers le thread UI
         Dispatcher.Invoke(() =>
         {
-            this.LogTextBlock.Text = message;
+            this.LogTextBlock.Text = _logContent;
         });
     }
 }

@@ -126,7 +126,7 @@ public partial class ConnectorConfigurationWindow : Window
     }
 
     /// <summary>
-    /// Fills the editing PasswordBox with the current value when the cell enters edit mode, only
+    /// Fills the PasswordBox of a secret declared field with its current value when it loads, only
     /// for ConnectorPropertyField rows.
     /// </summary>
     private void SecretValueBox_Loaded(object sender, RoutedEventArgs e)

@@ -330,7 +330,7 @@ public partial class HandleChangesView : UserControl
             var win = new HandleWriteWindow(
              HubContext!,
              path,
-              initialValue: row?.Value,
+              currentValue: row?.Value,
                 HandleChanges
             );
 

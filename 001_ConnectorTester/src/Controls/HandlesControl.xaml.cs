@@ -18,7 +18,6 @@ using System.Windows.Controls;
 
 namespace ConnectorTester.Controls;
 
-public class PathItem { public string Path { get; set; } }
 
 public partial class HandlesControl : UserControl
 {

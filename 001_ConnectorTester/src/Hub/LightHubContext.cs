@@ -6,6 +6,7 @@
  * manager and no real-time publisher.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.Text.Json;
 using GarteBex.Immersive.Hub;
 using GarteBex.Immersive.Hub.Configuration;

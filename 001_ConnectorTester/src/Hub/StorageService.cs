@@ -3,6 +3,7 @@
  * open with FileShare.None, so a second holder fails until the first disposes its lease; reads
  * give a copy of the content, or null while the file is empty, and writes replace it.
  */
+using System.IO;
 using GarteBex.Immersive.Hub.IO;
 
 namespace ConnectorTester;

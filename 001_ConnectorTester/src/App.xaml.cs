@@ -1,0 +1,10 @@
+/*
+ * The tester's start: the application opens MainWindow (App.xaml's StartupUri).
+ */
+using System.Windows;
+
+namespace ConnectorTester;
+
+public partial class App : Application
+{
+}
