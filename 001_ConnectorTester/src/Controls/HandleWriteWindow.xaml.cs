@@ -146,7 +146,7 @@ public sealed partial class HandleWriteWindow : Window
         }
         catch (Exception ex)
         {
-            // An exception is reported with the Error status, separately from a refusal the
+            // An exception is reported with the InternalError status, separately from a refusal the
             // connector returns.
             ShowFeedback(false, "Écriture impossible", ex.Message, WriteValueResultStatus.InternalError);
             _context.AddStateMessage(LogMessage.Error($"Écriture impossible pour '{_path}' : {ex.Message}", LogOrigin.Hub()));

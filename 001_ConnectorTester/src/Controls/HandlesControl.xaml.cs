@@ -18,7 +18,6 @@ using System.Windows.Controls;
 
 namespace ConnectorTester.Controls;
 
-
 public partial class HandlesControl : UserControl
 {
     /// <summary>
