@@ -36,9 +36,10 @@ public partial class HandleChangesView : UserControl
         Grid.ItemsSource = _rows;
         ListLog.ItemsSource = _log;
 
-        // Unloaded disposes the subscription, and nothing here resubscribes on a later load, so
-        // the view stays detached until HandleChanges is set again.
+        // Unloaded disposes the subscription; a later load subscribes again to the same stream and
+        // keeps the table's rows.
         Unloaded += (_, __) => Unsubscribe();
+        Loaded += (_, __) => _subscription ??= HandleChanges?.SubscribeOnUI(OnSnapshot);
     }
 
     /// <summary>
