@@ -7,6 +7,7 @@ using GarteBex.Immersive.Hub.Handles;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MQTTnet;
+using MQTTnet.Protocol;
 using MQTTnet.Server;
 using PelneLia.Hub.Connectors.ConnectorToBuildingSensorSimulator;
 using MqttConnector = GarteBex.Immersive.Hub.Connectors.MQTT.Connector;
@@ -136,6 +137,7 @@ public sealed class MqttConnectorTests : IAsyncLifetime
 
         await TestSupport.WaitUntil(() => _received.Count(m => m.Topic.StartsWith("grs/room1/")) == 2);
         Assert.Equal([("grs/room1/temp/set", "22"), ("grs/room1/consigne", "23")], _received.Select(m => (m.Topic, Encoding.UTF8.GetString(m.Payload))));
+        Assert.All(_received, m => Assert.Equal(MqttQualityOfServiceLevel.AtLeastOnce, m.QualityOfServiceLevel));
     }
 
     [Fact]

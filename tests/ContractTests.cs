@@ -178,6 +178,9 @@ public class ConnectorBaseTests
         Assert.Equal(102, logs.Items.Length);
         Assert.Equal((LogMessageType.Error, LogOriginKind.Connector, "c"), (logs.Items[^1].Severity, logs.Items[^1].Origin.Kind, logs.Items[^1].Origin.Name));
         Assert.Same(logs.Items[^1], hub.TryGetLastLog(connector));
+
+        foreach (var _ in connector.StateMessages) connector.AddStateMessage("while enumerating");
+        Assert.Equal("while enumerating", connector.StateMessages[^1].Text);
     }
 }
 
@@ -239,13 +242,18 @@ public class LogTests
         Assert.False(Log("same"));
         Assert.False(Log("same"));
         Assert.True(gate.TryLogHubDistinct(hub, LogMessage.Info("same", LogOrigin.Connector(connector))));
+        var repeated = LogMessage.Info("again", LogOrigin.Hub());
+        Assert.True(gate.TryLogHubDistinct(hub, repeated, hubKey: "other key"));
+        Assert.False(gate.TryLogHubDistinct(hub, repeated, hubKey: "other key"));
         await Task.Delay(400);
+        Assert.True(gate.TryLogHubDistinct(hub, repeated, hubKey: "other key"));
         Assert.True(Log("same"));
         await Task.Delay(400);
         Assert.True(Log("same"));
         Assert.True(Log("other"));
 
-        Assert.Equal(["same", "same", "same (suppressed 2 duplicates)", "same (reminder)", "other"], logs.Items.Select(m => m.Text));
+        Assert.Equal("again", repeated.Text);
+        Assert.Equal(["same", "same", "again", "again (suppressed 1 duplicates)", "same (suppressed 2 duplicates)", "same (reminder)", "other"], logs.Items.Select(m => m.Text));
         Assert.Equal([LogOriginKind.Connector, LogOriginKind.Hub], logs.Items.Take(2).Select(m => m.Origin.Kind));
     }
 

@@ -325,9 +325,9 @@ public sealed class BuildingSensorSimulatorConnector : ConnectorBase, IDisposabl
     internal static WriteValueResult Fail(string text) => new() { IsSuccessFull = false, Status = WriteValueResultStatus.Failed, ExceptionMessage = text };
     /// <summary>
     /// Repeated calls return early; the disconnect blocks the calling thread until shutdown
-    /// completes.
+    /// completes. The flag is set first, so a connect that waits behind the disconnect is refused.
     /// </summary>
-    public override void Dispose() { if (_disposed) return; OnDisconnect().GetAwaiter().GetResult(); _disposed = true; base.Dispose(); }
+    public override void Dispose() { if (_disposed) return; _disposed = true; OnDisconnect().GetAwaiter().GetResult(); base.Dispose(); }
     /// <summary>
     /// Pairs the parsed address with the last published snapshot, which serves as the fallback when
     /// the source drops the path.

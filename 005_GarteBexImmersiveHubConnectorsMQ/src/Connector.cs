@@ -440,7 +440,7 @@ public sealed class Connector : ConnectorBase
             var payload = MqttPayload.Encode(value, _settings.WriteFormat);
             // Success means only that the broker accepted the publication, not that a device
             // carried out the command.
-            return await PublishAsync(topic, payload, retain: _settings.RetainWrites).ConfigureAwait(false)
+            return await PublishAsync(topic, payload, _settings.QualityOfService, _settings.RetainWrites).ConfigureAwait(false)
                 ? WriteValueResult.Success(WriteValueResultStatus.Successfull, value)
                 : Failure("Le broker MQTT n’a pas confirmé la publication.");
         }

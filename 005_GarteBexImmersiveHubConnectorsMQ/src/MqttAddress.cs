@@ -108,7 +108,7 @@ internal sealed record MqttAddress(string Topic, string ReadTopic, string WriteT
             if (value[i] == '%')
             {
                 // A % needs two hex digits after it; a trailing "%4" throws.
-                if (i + 2 >= value.Length || !byte.TryParse(value.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber, null, out var b))
+                if (i + 2 >= value.Length || !byte.TryParse(value.AsSpan(i + 1, 2), System.Globalization.NumberStyles.AllowHexSpecifier, null, out var b))
                     throw new FormatException("Encodage URL invalide dans le Path ; encodez un % littéral avec %25.");
                 ms.WriteByte(b);
                 i += 3;

@@ -331,6 +331,13 @@ public partial class ConnectorListControl : UserControl
     private async Task OnEntryToggleAsync(ConnectorEntry entry, bool enable)
     {
         await _opLock.WaitAsync();
+        // A click that waited behind another operation does nothing when its row already is in the
+        // state asked for, or when a rescan has removed the row.
+        if (entry.IsActive == enable || !_entries.Contains(entry))
+        {
+            _opLock.Release();
+            return;
+        }
         entry.IsBusy = true;
         try
         {

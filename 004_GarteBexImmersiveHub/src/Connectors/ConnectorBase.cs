@@ -38,15 +38,15 @@ public class ConnectorBase : IConnector, IDisposable
 
 
     /// <summary>
-    /// The lock covers only fetching the reference: callers get the same list AddStateMessage
-    /// writes to, not a copy.
+    /// Callers get a copy taken under the lock, so AddStateMessage never changes a list they
+    /// enumerate.
     /// </summary>
     public List<LogMessage>? StateMessages
     {
         get
         {
             using (_stateMessagesAsyncObject.EnterScope())
-                return _stateMessages;
+                return _stateMessages?.ToList();
         }
     }
 

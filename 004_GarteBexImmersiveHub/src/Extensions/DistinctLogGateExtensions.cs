@@ -2,7 +2,7 @@
  * Passes log messages through a DistinctLogGate so a message repeated for one context key reaches
  * the hub only when the gate lets it through. The connector and hub variants first stamp the
  * message origin and then call TryLogDistinct. TryLogDistinct hands the gate a local callback that
- * tags the text and emits it through IHubContext.AddStateMessage.
+ * emits a copy with the tagged text through IHubContext.AddStateMessage.
  */
 using GarteBex.Immersive.Hub.Connectors;
 using GarteBex.Immersive.Hub.Logs;
@@ -22,10 +22,9 @@ public static class DistinctLogGateExtensions
                 // With 3 held-back duplicates the suffix is " (suppressed 3 duplicates)". With
                 // none but a reminder it is " (reminder)", and otherwise nothing is added.
                 var suffix = suppressed > 0 ? $" (suppressed {suppressed} duplicates)" : isReminder ? " (reminder)" : string.Empty;
-                // The suffix is appended to the caller's own LogMessage instance, so the same
-                // object passed again keeps the earlier suffix.
-                logMessage.Text += suffix;
-                hub.AddStateMessage(logMessage, data);
+                // The suffix goes on a copy, so the caller's LogMessage, which may be passed again
+                // or already be stored by the hub, keeps its own text.
+                hub.AddStateMessage(new LogMessage { Text = logMessage.Text + suffix, Severity = logMessage.Severity, Origin = logMessage.Origin, TimestampUtc = logMessage.TimestampUtc }, data);
             }
         }
 
