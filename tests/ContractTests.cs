@@ -5,7 +5,6 @@ using GarteBex.Immersive.Hub.Diagnostics;
 using GarteBex.Immersive.Hub.Extensions;
 using GarteBex.Immersive.Hub.Handles;
 using GarteBex.Immersive.Hub.Logs;
-using GarteBex.Immersive.Hub.Logs.GarteBex.Immersive.Hub.Infrastructure.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

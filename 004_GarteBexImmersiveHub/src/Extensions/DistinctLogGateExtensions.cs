@@ -6,7 +6,6 @@
  */
 using GarteBex.Immersive.Hub.Connectors;
 using GarteBex.Immersive.Hub.Logs;
-using GarteBex.Immersive.Hub.Logs.GarteBex.Immersive.Hub.Infrastructure.Logging;
 
 namespace GarteBex.Immersive.Hub.Extensions;
 

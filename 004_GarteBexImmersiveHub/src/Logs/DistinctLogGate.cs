@@ -5,7 +5,7 @@
  * reminder carrying the number of repeats held back since the last emission, and the count
  * restarts.
  */
-namespace GarteBex.Immersive.Hub.Logs.GarteBex.Immersive.Hub.Infrastructure.Logging;
+namespace GarteBex.Immersive.Hub.Logs;
 
 public sealed class DistinctLogGate(TimeSpan? reminderInterval = null)
 {
