@@ -20,7 +20,7 @@ namespace GarteBex.Immersive.Hub.Connectors;
 public class ConnectorBase : IConnector, IDisposable
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly Lock _stateMessagesAsyncObject = new();
+    private readonly Lock _stateMessagesLock = new();
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private List<string>? _handledPaths;
@@ -45,7 +45,7 @@ public class ConnectorBase : IConnector, IDisposable
     {
         get
         {
-            using (_stateMessagesAsyncObject.EnterScope())
+            using (_stateMessagesLock.EnterScope())
                 return _stateMessages?.ToList();
         }
     }
@@ -146,7 +146,7 @@ public class ConnectorBase : IConnector, IDisposable
             // keeps only the latest text.
             message.Origin = LogOrigin.Connector(this);
 
-            using (_stateMessagesAsyncObject.EnterScope())
+            using (_stateMessagesLock.EnterScope())
             {
                 _stateMessages?.Add(message);
 

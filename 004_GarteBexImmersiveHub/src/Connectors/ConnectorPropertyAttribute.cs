@@ -141,13 +141,12 @@ public sealed class ConnectorPropertyAttribute
             }
         }
 
-        var ordered = new List<ConnectorPropertyAttribute>();
         // For example, Order 0 "Port", Order 0 "host" and Order 1 "Address" come out as host,
         // Port, Address, because names are compared ignoring case.
-        ordered.AddRange(properties
+        return properties
             .OrderBy(attribute => attribute.Order)
-            .ThenBy(attribute => attribute.DisplayName ?? attribute.Key, StringComparer.OrdinalIgnoreCase));
-
-        return ordered.AsReadOnly();
+            .ThenBy(attribute => attribute.DisplayName ?? attribute.Key, StringComparer.OrdinalIgnoreCase)
+            .ToList()
+            .AsReadOnly();
     }
 }

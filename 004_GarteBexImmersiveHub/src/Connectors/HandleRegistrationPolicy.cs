@@ -35,13 +35,12 @@ public static class HandleRegistrationPolicy
 
         if (method is not null)
         {
-            var returnType = method.ReturnType;
-            if (!method.ContainsGenericParameters && returnType == typeof(bool))
+            if (!method.ContainsGenericParameters && method.ReturnType == typeof(bool))
             {
                 // The delegate is bound to this connector instance, so the call sees that
                 // connector's own state.
-                var other = method.CreateDelegate<Func<string, bool>>(connector);
-                return other(path);
+                var shouldRegisterAgain = method.CreateDelegate<Func<string, bool>>(connector);
+                return shouldRegisterAgain(path);
             }
         }
 
