@@ -75,7 +75,7 @@ public class TypeUtility
 		var parameterAttr = type.GetCustomAttributes(typeof(UrlParameterAttribute), true)
 			.Where(a => (a as UrlParameterAttribute).Name == parameterName)
 			.FirstOrDefault() as UrlParameterAttribute;
-		return parameterAttr != null && parameterAttr != null;
+		return parameterAttr != null;
 	}
 
     public static string GetParameterName(Type type)
@@ -91,12 +91,6 @@ public class TypeUtility
 
     public static UrlParameterAttribute GetParameter(Type type)
     {
-        var attr = type.GetCustomAttributes(typeof(UrlParameterAttribute), true).FirstOrDefault() as UrlParameterAttribute;
-        if (attr != null)
-        {
-            return attr;
-        }
-
-        return null;
+        return type.GetCustomAttributes(typeof(UrlParameterAttribute), true).FirstOrDefault() as UrlParameterAttribute;
     }
 }
