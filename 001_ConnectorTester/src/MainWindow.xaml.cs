@@ -98,10 +98,10 @@ public partial class MainWindow : Window
 
     private static void OnPropertiesVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        ((MainWindow)d).TogglePropertiesAsked();
+        ((MainWindow)d).ApplyPropertiesVisibility();
     }
 
-    private void TogglePropertiesAsked()
+    private void ApplyPropertiesVisibility()
     {
         if (PropertiesVisible)
         {
@@ -141,8 +141,7 @@ public partial class MainWindow : Window
         // Each entry has a time stamp in the current culture's long time format and is appended to
         // the accumulated log text. Invoke blocks the calling thread until the UI thread has run
         // the update.
-        string logMessage = $"{DateTime.Now:T} - {message}\n";
-        _logContent += logMessage;
+        _logContent += $"{DateTime.Now:T} - {message}\n";
 
         // Marshaling vers le thread UI
         Dispatcher.Invoke(() =>

@@ -63,9 +63,9 @@ public partial class ConnectorConfigurationWindow : Window
 
         // Cell then row: a failed validation makes CommitEdit return false, and the save stops
         // before the callback sees half-edited values.
-        var gridPropertiesValidated = AdditionalPropertiesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
+        var gridCellValidated = AdditionalPropertiesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
         var gridRowValidated = AdditionalPropertiesGrid.CommitEdit(DataGridEditingUnit.Row, true);
-        if (!gridPropertiesValidated || !gridRowValidated)
+        if (!gridCellValidated || !gridRowValidated)
         {
             return;
         }

@@ -377,9 +377,9 @@ public partial class HandleChangesView : UserControl
             if (dlg.ShowDialog() == true)
             {
                 // Overwrites any existing file, and the writer is disposed when the if block ends.
-                using var stream = new StreamWriter(dlg.FileName, append: false, Encoding.UTF8);
+                using var writer = new StreamWriter(dlg.FileName, append: false, Encoding.UTF8);
             
-                stream.WriteLine("Date\tStatus\tPath\tValue");
+                writer.WriteLine("Date\tStatus\tPath\tValue");
 
                 foreach (var row in _log)
                 {
@@ -394,7 +394,7 @@ public partial class HandleChangesView : UserControl
                     var path = row.Path ?? string.Empty;
                     var value = row.Value ?? string.Empty;
 
-                    stream.WriteLine($"{date}\t{status}\t{path}\t{value}");
+                    writer.WriteLine($"{date}\t{status}\t{path}\t{value}");
                 }
             }
 

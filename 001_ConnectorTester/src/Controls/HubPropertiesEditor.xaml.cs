@@ -55,11 +55,11 @@ namespace ConnectorTester.Controls
 
             public event PropertyChangedEventHandler? PropertyChanged;
             /// <summary>
-            /// CallerMemberName fills n with the calling property's name, so Key and Value need not
-            /// pass it.
+            /// CallerMemberName fills propertyName with the calling property's name, so Key and Value
+            /// need not pass it.
             /// </summary>
-            private void OnPropertyChanged([CallerMemberName] string? n = null) =>
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+            private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
@@ -103,9 +103,9 @@ namespace ConnectorTester.Controls
             Items.Clear();
 
             var props = HubContext?.HubSettings?.Properties ?? new List<Property>();
-            foreach (var _p in props)
+            foreach (var property in props)
             {
-                Items.Add(new EditableProperty { Key = _p.Key ?? string.Empty, Value = _p.Value ?? string.Empty });
+                Items.Add(new EditableProperty { Key = property.Key ?? string.Empty, Value = property.Value ?? string.Empty });
             }
         }
 

@@ -57,7 +57,7 @@ public partial class LogsControl : UserControl
         LogsGrid.ItemsSource = Logs;
 
         // S’abonne quand le contrôle est chargé dans l’UI
-        Loaded += (_, _) => LoadAsync();
+        Loaded += (_, _) => Subscribe();
         // Se désabonne si retiré du visual tree
         Unloaded += (_, _) => Unsubscribe();
     }
@@ -66,7 +66,7 @@ public partial class LogsControl : UserControl
     /// Subscribes only if a context is already set; otherwise nothing arrives until the next
     /// Loaded.
     /// </summary>
-    private void LoadAsync()
+    private void Subscribe()
     {
         if(HubContext!=null)
             _subscription = HubContext.Logs.SubscribeOnUI(m => Logs.Add(m));
