@@ -32,7 +32,7 @@ internal readonly record struct SensorPath(int DeviceId, string Property)
         if (!match.Success || !int.TryParse(match.Groups["id"].Value, System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture, out int id))
             throw new FormatException("Le Path attend un identifiant entier positif et une variable facultative, sans query ni fragment.");
-        string value = match.Groups["property"].Success ? match.Groups["property"].Value.ToLowerInvariant() : "value";
-        return new(id, value);
+        string property = match.Groups["property"].Success ? match.Groups["property"].Value.ToLowerInvariant() : "value";
+        return new(id, property);
     }
 }
