@@ -5,7 +5,7 @@ using System.Diagnostics;
 
 namespace GarteBex.Immersive.Hub.Configuration;
 
-[DebuggerDisplay("{Name} : {ConnectionString} -> {Pattern} ({Type})")]
+[DebuggerDisplay("{Path} : {Value}")]
 public class HandleDefinition
 {
     public string Path { get; set; }
